@@ -16,7 +16,7 @@ public class Registration {
         string dll = System.Windows.Forms.Application.ExecutablePath;
         // Points the description file at the real program rather than the debugger host process.
         dll = dll.Replace(".vshost.exe", ".exe"); // when program is run from VS, executabe is "...vshost.exe"
-        string dir = m_MyDocuments + "\\Visual Studio";
+        string dir = Path.Combine(m_MyDocuments, "Visual Studio");
         int counter = 0;
         DirectoryInfo[] subdirs = new DirectoryInfo(m_MyDocuments).GetDirectories();
         foreach (DirectoryInfo subdir in subdirs)

@@ -6,6 +6,7 @@ using Extensibility;
 using EnvDTE;
 using EnvDTE80;
 using System.Windows.Forms;
+using Process = System.Diagnostics.Process;
 
 namespace ObnoVel
 {
@@ -24,6 +25,28 @@ namespace ObnoVel
 
         private void Lucian()
         {
+        }
+
+        /// <summary>Implements the OnConnection method of the IDTExtensibility2 interface. Receives notification that the Add-in is being loaded.</summary>
+        /// <param term='application'>Root object of the host application.</param>
+        /// <param term='connectMode'>Describes how the Add-in is being loaded.</param>
+        /// <param term='addInInst'>Object representing this Add-in.</param>
+        /// <param term='custom'>Array of parameters that are host application specific.</param>
+        /// <seealso class='IDTExtensibility2' />
+        public void OnConnection(object application, Extensibility.ext_ConnectMode connectMode, object addInInst, ref System.Array custom)
+        {
+            _applicationObject = (DTE2)application;
+            _addInInstance = (AddIn)addInInst;
+            // The description file sets CommandPreload, so the host loads the add-in once in UI
+            // setup mode, and the command is added then.
+            if (connectMode == Extensibility.ext_ConnectMode.ext_cm_UISetup)
+            {
+                object[] contextGUIDS = new object[] { };
+                Commands2 commands = (Commands2)_applicationObject.Commands;
+                commands.AddNamedCommand2(_addInInstance, "ObnoVel", "NorviRo Add-in", "NorviRo Visual Explorer add-in", true, 59, ref contextGUIDS,
+                    (int)vsCommandStatus.vsCommandStatusSupported + (int)vsCommandStatus.vsCommandStatusEnabled,
+                    (int)vsCommandStyle.vsCommandStylePictAndText, vsCommandControlType.vsCommandControlTypeButton);
+            }
         }
 
         /// <summary>Implements the OnDisconnection method of the IDTExtensibility2 interface. Receives notification that the Add-in is being unloaded.</summary>
@@ -89,9 +112,6 @@ namespace ObnoVel
         /// <seealso class='Exec' />
         public void Exec(string commandName, vsCommandExecOption executeOption, ref object varIn, ref object varOut, ref bool handled)
         {
-            testCodeModel();
-            OutlineCode(_applicationObject);
-            
             // Stays false on every path except full success, so the host treats a failed or
             // foreign command as not handled.
             handled = false;
@@ -110,6 +130,9 @@ namespace ObnoVel
 
                         if (proj == null)
                             throw new Exception("Could not find project. Please open a project first.");
+
+                        testCodeModel();
+                        OutlineCode(_applicationObject);
 
                         // determine project root dir, active build configuration and target file name
                         string obj_file_name, working_path, output_path, prog_file_name;
