@@ -157,17 +157,19 @@ namespace Tests
         [Fact]
         public void MainWithoutArgumentsShowsTheCopyrightBox()
         {
-            using (Timer timer = CloseBoxes())
+            List<string> boxes = new List<string>();
+            using (Timer timer = CloseBoxes(boxes))
             {
                 Assert.Equal(0, CallGraphBuilder.Main(new string[0]));
             }
+            Assert.Single(boxes);
         }
 
         /// <summary>
-        /// Starts a timer on this thread that closes every open form, so that modal message boxes
-        /// shown by the code under test return.
+        /// Starts a timer on this thread that closes every open form and adds its title to
+        /// titles, so that modal message boxes shown by the code under test return.
         /// </summary>
-        public static Timer CloseBoxes()
+        public static Timer CloseBoxes(List<string> titles)
         {
             Timer timer = new Timer();
             timer.Interval = 200;
@@ -175,6 +177,7 @@ namespace Tests
             {
                 foreach (Form form in new List<Form>(Application.OpenForms.Cast<Form>()))
                 {
+                    titles.Add(form.Text);
                     form.Close();
                 }
             };

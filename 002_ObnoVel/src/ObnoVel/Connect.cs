@@ -184,7 +184,8 @@ namespace ObnoVel
                         // create some pathnames
                         string editor_dir_name = bin_dir + "\\bin";
                         string sx_exe = bin_dir + "\\bin\\SolidSX.exe";
-                        string dotnet2db_exe = bin_dir + "\\bin\\dotNet2db.exe";
+                        // Joined by the platform, so that Mono finds the converter's libraries beside it.
+                        string dotnet2db_exe = Path.Combine(bin_dir, "bin", "dotNet2db.exe");
                         // Ends in a separator so that the file name can be appended directly.
                         string dataset_dir = bin_dir + "\\datasets\\";
                         string mms_file_name;
