@@ -95,7 +95,9 @@ namespace Tests
             string dataset = Path.Combine(SolidSXRoot, "datasets", "dotNet2db.exe.db");
             File.Delete(dataset);
 
-            Assert.True(Exec(OpenProject(), new List<string>()));
+            List<string> titles = new List<string>();
+            Assert.True(Exec(OpenProject(), titles));
+            Assert.Empty(titles);
             string nid = CallGraphBuilderTests.Query(dataset, "SELECT nid FROM nodeattrs WHERE key = 'fullname' AND value = ?", "CallGraphExport.CallGraphBuilder")[0][0];
             Assert.Equal("CallGraphBuilder", CallGraphBuilderTests.Query(dataset, "SELECT value FROM nodeattrs WHERE key = 'name' AND nid = ?", nid)[0][0]);
         }

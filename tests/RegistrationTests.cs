@@ -1,3 +1,4 @@
+using System;
 using System.Diagnostics;
 using System.IO;
 using Xunit;
@@ -14,11 +15,16 @@ namespace Tests
         private static readonly string Program = Path.Combine(Root, "build", "ObnoVel", "ObnoVel.exe");
 
         /// <summary>
-        /// Runs ObnoVel.exe under mono with the given home folder, as a user would start it.
+        /// Runs ObnoVel.exe under mono with the given home folder, as a user would start it: as
+        /// root, without the rights that let root read any folder.
         /// </summary>
         private static void Run(string home, string arguments)
         {
             ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Program + "\" " + arguments);
+            if (Environment.UserName == "root")
+            {
+                start = new ProcessStartInfo("setpriv", "--bounding-set=-dac_override,-dac_read_search mono " + start.Arguments);
+            }
             start.UseShellExecute = false;
             start.EnvironmentVariables["HOME"] = home;
             using (Process process = Process.Start(start))
@@ -35,6 +41,9 @@ namespace Tests
             Directory.CreateDirectory(Path.Combine(home, "Visual Studio 2008", "Addins"));
             Directory.CreateDirectory(Path.Combine(home, "Visual Studio 2005", "Addins"));
             Directory.CreateDirectory(Path.Combine(home, "Visual Studio 2010"));
+            // A folder of Documents that the user may not read.
+            Directory.CreateDirectory(Path.Combine(home, "My Music"));
+            Process.Start("chmod", "000 \"" + Path.Combine(home, "My Music") + "\"").WaitForExit();
 
             Run(home, "--register --silent");
             Run(home, "--register --silent");

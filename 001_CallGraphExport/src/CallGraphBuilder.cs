@@ -668,7 +668,7 @@ namespace CallGraphExport
                                             edge3.Attributes["type"] = "fieldacccess";
                                         }
                                     }
-                                    if (methodInfo.DeclaringType != fieldInfo.DeclaringType)
+                                    if (fieldInfo.DeclaringType != null && methodInfo.DeclaringType != fieldInfo.DeclaringType)
                                     {
                                         GraphNode fieldTypeNode = this.GetTypeNode(fieldInfo.DeclaringType, false);
                                         if (fieldTypeNode != null && methodNode != fieldTypeNode)

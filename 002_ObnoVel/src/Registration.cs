@@ -1,6 +1,7 @@
 using System;
 using Microsoft.Win32;
 using System.IO;
+using System.Linq;
 using System.Text;
 
 
@@ -31,7 +32,7 @@ public class Registration {
                 {
                     string filename = addindir.FullName + "\\ObnoVel.Addin";
                     // Overwrites any earlier file, so registering again is idempotent.
-                    TextWriter writer = new StreamWriter(filename, false, Encoding.ASCII);
+                    TextWriter writer = new StreamWriter(filename, false, new UTF8Encoding(false));
                     counter++;
                     writer.WriteLine(
     
@@ -42,7 +43,7 @@ public class Registration {
 "<Addin><FriendlyName>NorviRo Add-in</FriendlyName>\n" +
 "<Description>NorviRo Visual Explorer add-in</Description>\n" +
 "<AboutBoxDetails>http://www.vendor.example\r\nCopyright (c) 2007-2009 NorviRo B.V.</AboutBoxDetails>\n" +
-"<Assembly src=\"file\">" + dll + "</Assembly>\n" +
+"<Assembly src=\"file\">" + System.Security.SecurityElement.Escape(dll) + "</Assembly>\n" +
 "<FullClassName>ObnoVel.Connect</FullClassName><LoadBehavior>1</LoadBehavior><CommandPreload>1</CommandPreload><CommandLineSafe>0</CommandLineSafe>\n" +        
 "</Addin></Extensibility>\n"
 );
@@ -56,8 +57,9 @@ public class Registration {
     private int unregister() {
         int counter = 0;
         DirectoryInfo ddir = new DirectoryInfo(Environment.GetFolderPath(Environment.SpecialFolder.Personal));
-        // get all files with extension ".Addin"
-        FileInfo[] files = ddir.GetFiles("*.Addin", SearchOption.AllDirectories);
+        // get all files with extension ".Addin" in the "Visual Studio*" folders, where register writes
+        // them; other folders of Documents may deny access
+        FileInfo[] files = ddir.GetDirectories("Visual Studio*").SelectMany(d => d.GetFiles("*.Addin", SearchOption.AllDirectories)).ToArray();
         foreach (FileInfo file in files)
         {
             // check if file name ends with ObnoVel.Addin

@@ -15,7 +15,7 @@ namespace VisualStudio
     {
         /// <summary>
         /// The application object: with a project folder, output path and output file name it has
-        /// that project open, with an active document in it; with null ones it has none. The names
+        /// that C# project open, with an active document in it; with null ones it has none. The names
         /// of the commands that the add-in adds are put into commands.
         /// </summary>
         public static DTE2 CreateDte(string projectFolder, string outputPath, string outputFileName, List<string> commands)
@@ -37,7 +37,7 @@ namespace VisualStudio
             }, typeof(Solution));
             if (projectFolder != null)
             {
-                // The classes of the built output, as the C++ code model and the active file list them.
+                // The classes of the built output, as the C# code model and the active file list them.
                 List<object> classes = new List<object>();
                 foreach (Type type in Assembly.LoadFrom(projectFolder + outputPath + outputFileName).GetTypes())
                 {
@@ -57,8 +57,7 @@ namespace VisualStudio
                                     { "Properties", Properties(new Dictionary<string, object> { { "OutputPath", outputPath }, { "IntermediatePath", "obj/" } }) },
                                 }, typeof(Configuration)) },
                         }, typeof(ConfigurationManager)) },
-                    { "CodeModel", Automation.Create(new Dictionary<string, object> { { "Classes", codeElements } },
-                        typeof(CodeModel), typeof(Microsoft.VisualStudio.VCCodeModel.VCCodeModel)) },
+                    { "CodeModel", Automation.Create(new Dictionary<string, object> { { "Classes", codeElements } }, typeof(CodeModel)) },
                 }, typeof(Project));
                 projects.Add(project);
                 dte["ActiveDocument"] = Automation.Create(new Dictionary<string, object>

@@ -131,9 +131,6 @@ namespace ObnoVel
                         if (proj == null)
                             throw new Exception("Could not find project. Please open a project first.");
 
-                        testCodeModel();
-                        OutlineCode(_applicationObject);
-
                         // determine project root dir, active build configuration and target file name
                         string obj_file_name, working_path, output_path, prog_file_name;
                         try
@@ -175,6 +172,7 @@ namespace ObnoVel
                                 throw new Exception("Could not read registry key \"" + subKey + "\"");
                             }
                             bin_dir = rk.GetValue("").ToString();
+                            rk.Close();
                         }
                         catch (Exception ex)
                         {
