@@ -33,26 +33,6 @@ namespace VisualStudio
             return new Automation(members, types).GetTransparentProxy();
         }
 
-        /// <summary>
-        /// Makes a collection that counts from 1, as Visual Studio's do: Item(n) outside 1..Count
-        /// throws ArgumentException.
-        /// </summary>
-        public static object Collection(Type type, List<object> items)
-        {
-            Dictionary<string, object> members = new Dictionary<string, object>();
-            members["Count"] = items.Count;
-            members["Item"] = new Func<object[], object>(delegate(object[] args)
-            {
-                int index = Convert.ToInt32(args[0]);
-                if (index < 1 || index > items.Count)
-                {
-                    throw new ArgumentException("No item " + index);
-                }
-                return items[index - 1];
-            });
-            return Create(members, type);
-        }
-
         public override IMessage Invoke(IMessage message)
         {
             IMethodCallMessage call = (IMethodCallMessage)message;

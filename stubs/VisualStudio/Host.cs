@@ -15,7 +15,7 @@ namespace VisualStudio
     {
         /// <summary>
         /// The application object: with a project folder, output path and output file name it has
-        /// that C# project open, with an active document in it; with null ones it has none. The names
+        /// that project open, with an active document in it; with null ones it has none. The names
         /// of the commands that the add-in adds are put into commands.
         /// </summary>
         public static DTE2 CreateDte(string projectFolder, string outputPath, string outputFileName, List<string> commands)
@@ -30,23 +30,8 @@ namespace VisualStudio
                     }) },
             }, typeof(Commands2), typeof(Commands));
             dte["ActiveDocument"] = null;
-            List<object> projects = new List<object>();
-            dte["Solution"] = Automation.Create(new Dictionary<string, object>
-            {
-                { "Projects", Automation.Collection(typeof(Projects), projects) },
-            }, typeof(Solution));
             if (projectFolder != null)
             {
-                // The classes of the built output, as the C# code model and the active file list them.
-                List<object> classes = new List<object>();
-                foreach (Type type in Assembly.LoadFrom(projectFolder + outputPath + outputFileName).GetTypes())
-                {
-                    if (type.IsClass && !type.IsNested)
-                    {
-                        classes.Add(Automation.Create(new Dictionary<string, object> { { "FullName", type.FullName } }, typeof(CodeElement)));
-                    }
-                }
-                object codeElements = Automation.Collection(typeof(CodeElements), classes);
                 object project = Automation.Create(new Dictionary<string, object>
                 {
                     { "Properties", Properties(new Dictionary<string, object> { { "FullPath", projectFolder }, { "OutputFilename", outputFileName } }) },
@@ -57,15 +42,12 @@ namespace VisualStudio
                                     { "Properties", Properties(new Dictionary<string, object> { { "OutputPath", outputPath }, { "IntermediatePath", "obj/" } }) },
                                 }, typeof(Configuration)) },
                         }, typeof(ConfigurationManager)) },
-                    { "CodeModel", Automation.Create(new Dictionary<string, object> { { "Classes", codeElements } }, typeof(CodeModel)) },
                 }, typeof(Project));
-                projects.Add(project);
                 dte["ActiveDocument"] = Automation.Create(new Dictionary<string, object>
                 {
                     { "ProjectItem", Automation.Create(new Dictionary<string, object>
                         {
                             { "ContainingProject", project },
-                            { "FileCodeModel", Automation.Create(new Dictionary<string, object> { { "CodeElements", codeElements } }, typeof(FileCodeModel)) },
                         }, typeof(ProjectItem)) },
                 }, typeof(Document));
             }
