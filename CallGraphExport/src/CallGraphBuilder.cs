@@ -39,25 +39,25 @@ namespace CallGraphExport
         /// </summary>
         public void InsertBenchmarkRows()
         {
-            using (SQLiteTransaction sQLiteTransaction = this.Connection.BeginTransaction())
+            using (SQLiteTransaction transaction = this.Connection.BeginTransaction())
             {
-                using (SQLiteCommand sQLiteCommand = new SQLiteCommand(this.Connection))
+                using (SQLiteCommand command = new SQLiteCommand(this.Connection))
                 {
-                    sQLiteCommand.CommandText = "INSERT INTO nodeattrs (nid, key, value) VALUES (?,?,?)";
-                    sQLiteCommand.Parameters.Add(new SQLiteParameter());
-                    sQLiteCommand.Parameters.Add(new SQLiteParameter());
-                    sQLiteCommand.Parameters.Add(new SQLiteParameter());
+                    command.CommandText = "INSERT INTO nodeattrs (nid, key, value) VALUES (?,?,?)";
+                    command.Parameters.Add(new SQLiteParameter());
+                    command.Parameters.Add(new SQLiteParameter());
+                    command.Parameters.Add(new SQLiteParameter());
                     // Ids here start at 1 while WriteDatabase numbers nodes from 100, so these
                     // rows share ids with real nodes once a graph is written to the same file.
                     for (int i = 0; i < 100000; i++)
                     {
-                        sQLiteCommand.Parameters[0].Value = i + 1;
-                        sQLiteCommand.Parameters[1].Value = "typename";
-                        sQLiteCommand.Parameters[2].Value = "Class";
-                        sQLiteCommand.ExecuteNonQuery();
+                        command.Parameters[0].Value = i + 1;
+                        command.Parameters[1].Value = "typename";
+                        command.Parameters[2].Value = "Class";
+                        command.ExecuteNonQuery();
                     }
                 }
-                sQLiteTransaction.Commit();
+                transaction.Commit();
             }
         }
 
@@ -67,10 +67,9 @@ namespace CallGraphExport
         /// </summary>
         public void CreateDatabase(string path)
         {
-            string text = path;
             try
             {
-                File.Delete(text);
+                File.Delete(path);
             }
             catch (Exception innerException)
             {
@@ -79,21 +78,20 @@ namespace CallGraphExport
             }
             // The connection stays open after this method returns; CreateIndexes closes it at the
             // end of WriteDatabase.
-            this.Connection = new SQLiteConnection("Data Source=" + text + "; UseUTF16Encoding=False");
+            this.Connection = new SQLiteConnection("Data Source=" + path + "; UseUTF16Encoding=False");
             this.Connection.Open();
-            string[] array = new string[3]
+            string[] statements = new string[3]
             {
                 "CREATE TABLE edges (eid INTEGER PRIMARY KEY, fromnid INTEGER, tonid INTEGER)", 
                 "CREATE TABLE nodeattrs (nid INTEGER KEY, key STRING, value STRING, type STRING)", 
                 "CREATE TABLE edgeattrs (eid INTEGER KEY, key STRING, value STRING, type STRING)"
             };
-            string[] array2 = array;
-            foreach (string commandText in array2)
+            foreach (string commandText in statements)
             {
-                using (SQLiteCommand sQLiteCommand = new SQLiteCommand(this.Connection))
+                using (SQLiteCommand command = new SQLiteCommand(this.Connection))
                 {
-                    sQLiteCommand.CommandText = commandText;
-                    sQLiteCommand.ExecuteNonQuery();
+                    command.CommandText = commandText;
+                    command.ExecuteNonQuery();
                 }
             }
         }
@@ -105,7 +103,7 @@ namespace CallGraphExport
         /// </summary>
         private void CreateIndexes()
         {
-            string[] array = new string[5]
+            string[] statements = new string[5]
             {
                 "CREATE INDEX index_edge_eid ON edges (eid)", 
                 "CREATE INDEX index_edge_fromnid ON edges (fromnid)", 
@@ -113,13 +111,12 @@ namespace CallGraphExport
                 "CREATE INDEX index_nodeattrs_nid ON nodeattrs (nid)", 
                 "CREATE INDEX index_edgeattrs_eid ON edgeattrs (eid)"
             };
-            string[] array2 = array;
-            foreach (string commandText in array2)
+            foreach (string commandText in statements)
             {
-                using (SQLiteCommand sQLiteCommand = new SQLiteCommand(this.Connection))
+                using (SQLiteCommand command = new SQLiteCommand(this.Connection))
                 {
-                    sQLiteCommand.CommandText = commandText;
-                    sQLiteCommand.ExecuteNonQuery();
+                    command.CommandText = commandText;
+                    command.ExecuteNonQuery();
                 }
             }
             this.Connection.Close();
@@ -203,14 +200,11 @@ namespace CallGraphExport
             {
                 // For example, "System.Collections.Generic" becomes three nested namespace nodes,
                 // shared by every type in the same namespace.
-                string[] array = type.Namespace.Split(Type.Delimiter);
-                string[] array2 = array;
-                GraphNode namespaceNode;
-                foreach (string part in array2)
+                foreach (string part in type.Namespace.Split(Type.Delimiter))
                 {
                     if (!node.Children.ContainsKey(part))
                     {
-                        namespaceNode = new GraphNode(part, node, 1);
+                        GraphNode namespaceNode = new GraphNode(part, node, 1);
                         namespaceNode.Attributes["type"] = "Namespace";
                         namespaceNode.Attributes["_icon"] = "namespace";
                     }
@@ -229,10 +223,9 @@ namespace CallGraphExport
                     int tickIndex = name.LastIndexOf('`');
                     if (tickIndex != -1)
                     {
-                        name = name.Remove(name.LastIndexOf('`'));
+                        name = name.Remove(tickIndex);
                         name += "<";
-                        Type[] array3 = genericArguments;
-                        foreach (Type genericArgument in array3)
+                        foreach (Type genericArgument in genericArguments)
                         {
                             name += genericArgument.FullName;
                         }
@@ -277,10 +270,9 @@ namespace CallGraphExport
                 }
                 child.Attributes["_icon"] = "class";
                 child.Attributes["isGenericType"] = type.IsGenericType;
-                Type visibilityType = type;
                 string modifiers = "";
                 // Anything that is not public, nested types included, is recorded as "private".
-                if (visibilityType.IsPublic)
+                if (type.IsPublic)
                 {
                     modifiers += "public ";
                 }
@@ -288,7 +280,7 @@ namespace CallGraphExport
                 {
                     modifiers += "private ";
                 }
-                if (visibilityType.IsVisible)
+                if (type.IsVisible)
                 {
                     modifiers += "visible ";
                 }
@@ -303,16 +295,15 @@ namespace CallGraphExport
                 child.Attributes["fullname"] = type.FullName;
             }
             node = node.Children[name];
-            GraphNode typeNode = node;
             // The base type is resolved with the same flag, so the entire chain up to a root type
             // is created and linked, one edge per level.
             if (includeBaseTypes && type.BaseType != null && type.BaseType != type)
             {
                 GraphNode baseNode = this.GetTypeNode(type.BaseType, includeBaseTypes);
-                KeyValuePair<GraphNode, GraphNode> key = new KeyValuePair<GraphNode, GraphNode>(typeNode, baseNode);
+                KeyValuePair<GraphNode, GraphNode> key = new KeyValuePair<GraphNode, GraphNode>(node, baseNode);
                 if (!this.Edges.ContainsKey(key))
                 {
-                    GraphEdge edge = new GraphEdge(typeNode, baseNode);
+                    GraphEdge edge = new GraphEdge(node, baseNode);
                     edge.Attributes["type"] = "baseclass";
                     this.Edges[key] = edge;
                 }
@@ -338,104 +329,100 @@ namespace CallGraphExport
             {
                 throw new Exception("m_NestingCount");
             }
-            GraphNode node;
-            node = ((member.DeclaringType == null) ? this.Root : this.GetTypeNode(member.DeclaringType, true));
-            string text = member.Name;
+            GraphNode node = (member.DeclaringType == null) ? this.Root : this.GetTypeNode(member.DeclaringType, true);
+            string name = member.Name;
             // A compiler-generated backing field named "<Name>k__BackingField" is folded into a
             // node named "Name" and classed as a property.
-            if (text.StartsWith("<") && text.Contains(">k__"))
+            if (name.StartsWith("<") && name.Contains(">k__"))
             {
-                int num = text.IndexOf("<") + 1;
-                text = text.Substring(num, text.IndexOf(">k__") - num);
+                int start = name.IndexOf("<") + 1;
+                name = name.Substring(start, name.IndexOf(">k__") - start);
                 memberType = MemberTypes.Property;
             }
-            MethodBase methodBase;
             // Accessor methods such as "get_Count" lose their 4-character prefix and count as
             // properties, so "get_Count()" and "set_Count(Int32)" become "Count()" and
             // "Count(Int32)".
-            if (member is MethodBase && (methodBase = (member as MethodBase)).IsSpecialName 
-                && (text.StartsWith("set_") || text.StartsWith("get_")))
+            if (member is MethodBase && (member as MethodBase).IsSpecialName 
+                && (name.StartsWith("set_") || name.StartsWith("get_")))
             {
-                text = text.Remove(0, 4);
+                name = name.Remove(0, 4);
                 memberType = MemberTypes.Property;
             }
 
-            MethodBase methodBase2;
             // Appending the parameter type names separates overloads, e.g. "Add(String,Int32)".
             // Only the short type names are used, so overloads that differ only by namespace share
             // one node.
             if (member is MethodBase)
             {
-                methodBase2 = (member as MethodBase);
-                 text += "(";
-                 foreach (ParameterInfo parameterInfo in methodBase2.GetParameters())
+                 name += "(";
+                 foreach (ParameterInfo parameterInfo in (member as MethodBase).GetParameters())
                  {
-                     text = text + parameterInfo.ParameterType.Name + ",";
+                     name = name + parameterInfo.ParameterType.Name + ",";
                  }
-                 text = text.TrimEnd(new char[] {','});
-                 text += ")";
+                 name = name.TrimEnd(new char[] {','});
+                 name += ")";
             }
-            if (text == null || text == "")
+            if (name == null || name == "")
             {
                 throw new Exception("s == \"\"");
             }
-            if (!node.Children.ContainsKey(text))
+            if (!node.Children.ContainsKey(name))
             {
-                GraphNode child = new GraphNode(text, node, 4);
-                string text2 = "";
+                GraphNode child = new GraphNode(name, node, 4);
+                string iconVisibility = "";
                 if (member is MethodBase)
                 {
-                    methodBase2 = (member as MethodBase);
-                    string text3 = "";
-                    if (methodBase2.IsStatic)
+                    MethodBase methodBase = member as MethodBase;
+                    string callModifiers = "";
+                    if (methodBase.IsStatic)
                     {
-                        text3 += "static ";
+                        callModifiers += "static ";
                     }
-                    if (methodBase2.IsVirtual)
+                    if (methodBase.IsVirtual)
                     {
-                        text3 += "virtual ";
+                        callModifiers += "virtual ";
                     }
-                    if (methodBase2.IsFinal)
+                    if (methodBase.IsFinal)
                     {
-                        text3 += "final ";
+                        callModifiers += "final ";
                     }
-                    if (methodBase2.IsAbstract)
+                    if (methodBase.IsAbstract)
                     {
-                        text3 += "abstract ";
+                        callModifiers += "abstract ";
                     }
-                    text3 = text3.Trim();
-                    child.Attributes["callmodifier"] = text3;
-                    string text4 = "";
+                    callModifiers = callModifiers.Trim();
+                    child.Attributes["callmodifier"] = callModifiers;
+                    string accessModifiers = "";
                     // When several flags hold, the last matching one decides the icon suffix, and
                     // internal members get the "private" icon.
-                    if (methodBase2.IsPublic)
+                    if (methodBase.IsPublic)
                     {
-                        text4 += "public ";
-                        text2 = "public";
+                        accessModifiers += "public ";
+                        iconVisibility = "public";
                     }
-                    if (methodBase2.IsFamily)
+                    if (methodBase.IsFamily)
                     {
-                        text4 += "protected ";
-                        text2 = "protected";
+                        accessModifiers += "protected ";
+                        iconVisibility = "protected";
                     }
-                    if (methodBase2.IsAssembly)
+                    if (methodBase.IsAssembly)
                     {
-                        text4 += "internal ";
-                        text2 = "private";
+                        accessModifiers += "internal ";
+                        iconVisibility = "private";
                     }
-                    if (methodBase2.IsPrivate)
+                    if (methodBase.IsPrivate)
                     {
-                        text4 += "private ";
-                        text2 = "private";
+                        accessModifiers += "private ";
+                        iconVisibility = "private";
                     }
-                    text4 = text4.Trim();
-                    child.Attributes["accessmodifier"] = text4;
-                    child.Attributes["parametercount"] = methodBase2.GetParameters().Length;
+                    accessModifiers = accessModifiers.Trim();
+                    child.Attributes["accessmodifier"] = accessModifiers;
+                    child.Attributes["parametercount"] = methodBase.GetParameters().Length;
                     // Methods with no IL body, such as abstract or extern ones, get no
                     // "variablecount" attribute.
-                    if (methodBase2.GetMethodBody() != null)
+                    if (methodBase.GetMethodBody() != null)
                     {
-                        child.Attributes["variablecount"] = methodBase2.GetMethodBody().LocalVariables.Count;
+                        child.Attributes["variablecount"] = methodBase.GetMethodBody().LocalVariables.Count;
                     }
                     // These counters start at zero here and are increased by AnalyzeAssembly while
                     // it reads the IL. They must be boxed ints, because the readers cast them back
@@ -447,29 +434,29 @@ namespace CallGraphExport
                 else if (member is FieldInfo)
                 {
                     FieldInfo fieldInfo = member as FieldInfo;
-                    string text5 = "";
+                    string accessModifiers = "";
                     if (fieldInfo.IsPublic)
                     {
-                        text5 += "public ";
-                        text2 = "public";
+                        accessModifiers += "public ";
+                        iconVisibility = "public";
                     }
                     if (fieldInfo.IsFamily)
                     {
-                        text5 += "protected ";
-                        text2 = "protected";
+                        accessModifiers += "protected ";
+                        iconVisibility = "protected";
                     }
                     if (fieldInfo.IsAssembly)
                     {
-                        text5 += "internal ";
-                        text2 = "private";
+                        accessModifiers += "internal ";
+                        iconVisibility = "private";
                     }
                     if (fieldInfo.IsPrivate)
                     {
-                        text5 += "private ";
-                        text2 = "private";
+                        accessModifiers += "private ";
+                        iconVisibility = "private";
                     }
-                    text5 = text5.Trim();
-                    child.Attributes["accessmodifier"] = text5;
+                    accessModifiers = accessModifiers.Trim();
+                    child.Attributes["accessmodifier"] = accessModifiers;
                 }
                 child.Attributes["type"] = memberType.ToString();
                 // Kind sets the order in which siblings are written: WriteDatabase emits children
@@ -494,18 +481,18 @@ namespace CallGraphExport
                     || memberType == MemberTypes.Property 
                     || memberType == MemberTypes.Method)
                 {
-                    child.Attributes["_icon"] = memberType.ToString().ToLower() + "_" + text2;
+                    child.Attributes["_icon"] = memberType.ToString().ToLower() + "_" + iconVisibility;
                 }
                 else if (memberType == MemberTypes.Constructor)
                 {
-                    child.Attributes["_icon"] = "method_" + text2;
+                    child.Attributes["_icon"] = "method_" + iconVisibility;
                 }
                 else
                 {
                     child.Attributes["_icon"] = "questionmark";
                 }
             }
-            node = node.Children[text];
+            node = node.Children[name];
             this.NestingDepth--;
             return node;
         }
@@ -537,9 +524,7 @@ namespace CallGraphExport
             this.Root.Attributes["_icon"] = "database";
             this.Root.Attributes["_autodisablewhenexpanded"] = 1;
             Assembly assembly = Assembly.LoadFrom(path);
-            Module[] modules = assembly.GetModules();
-            Module[] array = modules;
-            foreach (Module module in array)
+            foreach (Module module in assembly.GetModules())
             {
                 Type[] types = null;
                 try
@@ -554,8 +539,7 @@ namespace CallGraphExport
                     this.ErrorCount = ex.LoaderExceptions.Length;
                     types = ex.Types;
                 }
-                Type[] array2 = types;
-                foreach (Type type in array2)
+                foreach (Type type in types)
                 {
                     // ex.Types holds null entries for types that failed to load.
                     if (type == null || type.IsGenericTypeDefinition)
@@ -568,8 +552,7 @@ namespace CallGraphExport
                         | BindingFlags.Instance
                         | BindingFlags.Static
                         | BindingFlags.DeclaredOnly);
-                    MethodInfo[] array3 = methods;
-                    foreach (MethodInfo methodInfo in array3)
+                    foreach (MethodInfo methodInfo in methods)
                     {
                         MethodBody methodBody = methodInfo.GetMethodBody();
                         if (methodBody == null)
@@ -581,38 +564,38 @@ namespace CallGraphExport
                         {
                             continue;
                         }
-                        foreach (ILInstruction current in new MethodBodyReader(methodInfo))
+                        foreach (ILInstruction instruction in new MethodBodyReader(methodInfo))
                         {
                             // For a method, complexity is one per conditional branch plus the
                             // number of targets of each switch instruction. For example, two
                             // conditional branches and one three-way switch give 5. The switch is
                             // checked first so it is not also counted as a branch.
-                            if (current.OpCode == OpCodes.Castclass)
+                            if (instruction.OpCode == OpCodes.Castclass)
                             {
                                 methodNode.Attributes["castclasscount"] = (int)methodNode.Attributes["castclasscount"] + 1;
                             }
-                            if (current.OpCode == OpCodes.Throw)
+                            if (instruction.OpCode == OpCodes.Throw)
                             {
                                 methodNode.Attributes["throwcount"] = (int)methodNode.Attributes["throwcount"] + 1;
                             }
-                            if (current.OpCode == OpCodes.Switch)
+                            if (instruction.OpCode == OpCodes.Switch)
                             {
-                                if (current is SwitchInstruction)
+                                if (instruction is SwitchInstruction)
                                 {
-                                    methodNode.Attributes["complexity"] = (int)methodNode.Attributes["complexity"] + (current as SwitchInstruction).Targets.Length;
+                                    methodNode.Attributes["complexity"] = (int)methodNode.Attributes["complexity"] + (instruction as SwitchInstruction).Targets.Length;
                                 }
                             }
-                            else if (current.OpCode.FlowControl == FlowControl.Cond_Branch)
+                            else if (instruction.OpCode.FlowControl == FlowControl.Cond_Branch)
                             {
                                 methodNode.Attributes["complexity"] = (int)methodNode.Attributes["complexity"] + 1;
                             }
-                            if (current is MethodCallInstruction)
+                            if (instruction is MethodCallInstruction)
                             {
                                 // Passing the generic arguments of the calling method and its
                                 // declaring type lets tokens that refer to generic instantiations
                                 // resolve in this context.
                                 MethodBase methodBase = methodInfo.Module.ResolveMethod(
-                                    (current as MethodCallInstruction).Token, 
+                                    (instruction as MethodCallInstruction).Token, 
                                     methodInfo.DeclaringType.GetGenericArguments(), 
                                     methodInfo.GetGenericArguments());
                                 if (methodBase.DeclaringType != null)
@@ -620,12 +603,12 @@ namespace CallGraphExport
                                     GraphNode calleeNode = this.GetMemberNode(methodBase);
                                     if (calleeNode != null)
                                     {
-                                        KeyValuePair<GraphNode, GraphNode> key = new KeyValuePair<GraphNode, GraphNode>(methodNode, calleeNode);
-                                        if (!this.Edges.ContainsKey(key))
+                                        KeyValuePair<GraphNode, GraphNode> callKey = new KeyValuePair<GraphNode, GraphNode>(methodNode, calleeNode);
+                                        if (!this.Edges.ContainsKey(callKey))
                                         {
-                                            GraphEdge edge = new GraphEdge(methodNode, calleeNode);
-                                            edge.Attributes["type"] = "call";
-                                            this.Edges[key] = edge;
+                                            GraphEdge callEdge = new GraphEdge(methodNode, calleeNode);
+                                            callEdge.Attributes["type"] = "call";
+                                            this.Edges[callKey] = callEdge;
                                         }
                                         // A call into another type also adds a "uses_type" edge
                                         // from the caller to that type; calls within the same type
@@ -635,22 +618,22 @@ namespace CallGraphExport
                                             GraphNode calleeTypeNode = this.GetTypeNode(methodBase.DeclaringType, false);
                                             if (calleeTypeNode != null)
                                             {
-                                                KeyValuePair<GraphNode, GraphNode> key2 = new KeyValuePair<GraphNode, GraphNode>(methodNode, calleeTypeNode);
-                                                if (!this.Edges.ContainsKey(key2))
+                                                KeyValuePair<GraphNode, GraphNode> calleeTypeKey = new KeyValuePair<GraphNode, GraphNode>(methodNode, calleeTypeNode);
+                                                if (!this.Edges.ContainsKey(calleeTypeKey))
                                                 {
-                                                    GraphEdge edge2 = new GraphEdge(methodNode, calleeTypeNode);
-                                                    this.Edges[key2] = edge2;
-                                                    edge2.Attributes["type"] = "uses_type";
+                                                    GraphEdge calleeTypeEdge = new GraphEdge(methodNode, calleeTypeNode);
+                                                    this.Edges[calleeTypeKey] = calleeTypeEdge;
+                                                    calleeTypeEdge.Attributes["type"] = "uses_type";
                                                 }
                                             }
                                         }
                                     }
                                 }
                             }
-                            else if (current is FieldAccessInstruction)
+                            else if (instruction is FieldAccessInstruction)
                             {
                                 FieldInfo fieldInfo = methodInfo.Module.ResolveField(
-                                    (current as FieldAccessInstruction).Token, 
+                                    (instruction as FieldAccessInstruction).Token, 
                                     methodInfo.DeclaringType.GetGenericArguments(), 
                                     methodInfo.GetGenericArguments());
                                 GraphNode fieldNode = this.GetMemberNode(fieldInfo);
@@ -660,12 +643,12 @@ namespace CallGraphExport
                                     // this check never skips an edge.
                                     if (methodNode != fieldNode)
                                     {
-                                        KeyValuePair<GraphNode, GraphNode> key3 = new KeyValuePair<GraphNode, GraphNode>(methodNode, fieldNode);
-                                        if (!this.Edges.ContainsKey(key3))
+                                        KeyValuePair<GraphNode, GraphNode> fieldKey = new KeyValuePair<GraphNode, GraphNode>(methodNode, fieldNode);
+                                        if (!this.Edges.ContainsKey(fieldKey))
                                         {
-                                            GraphEdge edge3 = new GraphEdge(methodNode, fieldNode);
-                                            this.Edges[key3] = edge3;
-                                            edge3.Attributes["type"] = "fieldacccess";
+                                            GraphEdge fieldEdge = new GraphEdge(methodNode, fieldNode);
+                                            this.Edges[fieldKey] = fieldEdge;
+                                            fieldEdge.Attributes["type"] = "fieldacccess";
                                         }
                                     }
                                     if (fieldInfo.DeclaringType != null && methodInfo.DeclaringType != fieldInfo.DeclaringType)
@@ -673,12 +656,12 @@ namespace CallGraphExport
                                         GraphNode fieldTypeNode = this.GetTypeNode(fieldInfo.DeclaringType, false);
                                         if (fieldTypeNode != null && methodNode != fieldTypeNode)
                                         {
-                                            KeyValuePair<GraphNode, GraphNode> key4 = new KeyValuePair<GraphNode, GraphNode>(methodNode, fieldTypeNode);
-                                            if (!this.Edges.ContainsKey(key4))
+                                            KeyValuePair<GraphNode, GraphNode> fieldTypeKey = new KeyValuePair<GraphNode, GraphNode>(methodNode, fieldTypeNode);
+                                            if (!this.Edges.ContainsKey(fieldTypeKey))
                                             {
-                                                GraphEdge edge4 = new GraphEdge(methodNode, fieldTypeNode);
-                                                this.Edges[key4] = edge4;
-                                                edge4.Attributes["type"] = "uses_type";
+                                                GraphEdge fieldTypeEdge = new GraphEdge(methodNode, fieldTypeNode);
+                                                this.Edges[fieldTypeKey] = fieldTypeEdge;
+                                                fieldTypeEdge.Attributes["type"] = "uses_type";
                                             }
                                         }
                                     }
@@ -702,13 +685,13 @@ namespace CallGraphExport
             int edgeId = 1;
             Queue<GraphNode> queue = new Queue<GraphNode>();
             queue.Enqueue(this.Root);
-            using (SQLiteTransaction sQLiteTransaction = this.Connection.BeginTransaction())
+            using (SQLiteTransaction transaction = this.Connection.BeginTransaction())
             {
-                using (SQLiteCommand sQLiteCommand = new SQLiteCommand(this.Connection))
+                using (SQLiteCommand command = new SQLiteCommand(this.Connection))
                 {
-                    sQLiteCommand.Parameters.Add(new SQLiteParameter());
-                    sQLiteCommand.Parameters.Add(new SQLiteParameter());
-                    sQLiteCommand.Parameters.Add(new SQLiteParameter());
+                    command.Parameters.Add(new SQLiteParameter());
+                    command.Parameters.Add(new SQLiteParameter());
+                    command.Parameters.Add(new SQLiteParameter());
                     while (queue.Count != 0)
                     {
                         GraphNode node = queue.Dequeue();
@@ -717,26 +700,26 @@ namespace CallGraphExport
                         // below read From.Id and To.Id.
                         node.Id = nodeId;
                         nodeId++;
-                        foreach (KeyValuePair<string, object> current in node.Attributes)
+                        foreach (KeyValuePair<string, object> attribute in node.Attributes)
                         {
-                            sQLiteCommand.CommandText=("INSERT INTO nodeattrs (nid, key, value) VALUES (?,?,?)");
-                            sQLiteCommand.Parameters[0].Value = node.Id;
-                            sQLiteCommand.Parameters[1].Value = current.Key;
-                            sQLiteCommand.Parameters[2].Value = current.Value;
-                            sQLiteCommand.ExecuteNonQuery();
+                            command.CommandText = "INSERT INTO nodeattrs (nid, key, value) VALUES (?,?,?)";
+                            command.Parameters[0].Value = node.Id;
+                            command.Parameters[1].Value = attribute.Key;
+                            command.Parameters[2].Value = attribute.Value;
+                            command.ExecuteNonQuery();
                         }
                         if (node.Parent != null)
                         {
-                            sQLiteCommand.CommandText=("INSERT INTO edges (eid, fromnid, tonid) VALUES (?,?,?)");
-                            sQLiteCommand.Parameters[0].Value = edgeId;
-                            sQLiteCommand.Parameters[1].Value = node.Parent.Id;
-                            sQLiteCommand.Parameters[2].Value = node.Id;
-                            sQLiteCommand.ExecuteNonQuery();
-                            sQLiteCommand.CommandText=("INSERT INTO edgeattrs (eid, key, value) VALUES (?,?,?)");
-                            sQLiteCommand.Parameters[0].Value = edgeId;
-                            sQLiteCommand.Parameters[1].Value = "type";
-                            sQLiteCommand.Parameters[2].Value = "inclusion";
-                            sQLiteCommand.ExecuteNonQuery();
+                            command.CommandText = "INSERT INTO edges (eid, fromnid, tonid) VALUES (?,?,?)";
+                            command.Parameters[0].Value = edgeId;
+                            command.Parameters[1].Value = node.Parent.Id;
+                            command.Parameters[2].Value = node.Id;
+                            command.ExecuteNonQuery();
+                            command.CommandText = "INSERT INTO edgeattrs (eid, key, value) VALUES (?,?,?)";
+                            command.Parameters[0].Value = edgeId;
+                            command.Parameters[1].Value = "type";
+                            command.Parameters[2].Value = "inclusion";
+                            command.ExecuteNonQuery();
                             edgeId++;
                         }
                         // Children are queued by Kind from 0 to 7 and by name within each Kind,
@@ -745,40 +728,40 @@ namespace CallGraphExport
                         for (int i = 0; i < 8; i++)
                         {
                             SortedList<string, GraphNode> sortedList = new SortedList<string, GraphNode>();
-                            foreach (KeyValuePair<string, GraphNode> current2 in node.Children)
+                            foreach (KeyValuePair<string, GraphNode> child in node.Children)
                             {
-                                if (current2.Value.Kind == i)
+                                if (child.Value.Kind == i)
                                 {
-                                    sortedList.Add(current2.Key, current2.Value);
+                                    sortedList.Add(child.Key, child.Value);
                                 }
                             }
-                            foreach (GraphNode current3 in sortedList.Values)
+                            foreach (GraphNode child in sortedList.Values)
                             {
-                                queue.Enqueue(current3);
+                                queue.Enqueue(child);
                             }
                         }
                     }
                     // Cross-edge ids continue from where the inclusion edges stopped, so eid stays
                     // unique across both kinds of edge.
-                    foreach (GraphEdge current4 in this.Edges.Values)
+                    foreach (GraphEdge edge in this.Edges.Values)
                     {
-                        sQLiteCommand.CommandText = "INSERT INTO edges (eid, fromnid, tonid) VALUES (?,?,?)";
-                        sQLiteCommand.Parameters[0].Value = edgeId;
-                        sQLiteCommand.Parameters[1].Value = current4.From.Id;
-                        sQLiteCommand.Parameters[2].Value = current4.To.Id;
-                        sQLiteCommand.ExecuteNonQuery();
-                        sQLiteCommand.CommandText = "INSERT INTO edgeattrs (eid, key, value) VALUES (?,?,?)";
-                        foreach (KeyValuePair<string, object> current5 in current4.Attributes)
+                        command.CommandText = "INSERT INTO edges (eid, fromnid, tonid) VALUES (?,?,?)";
+                        command.Parameters[0].Value = edgeId;
+                        command.Parameters[1].Value = edge.From.Id;
+                        command.Parameters[2].Value = edge.To.Id;
+                        command.ExecuteNonQuery();
+                        command.CommandText = "INSERT INTO edgeattrs (eid, key, value) VALUES (?,?,?)";
+                        foreach (KeyValuePair<string, object> attribute in edge.Attributes)
                         {
-                            sQLiteCommand.Parameters[0].Value = edgeId;
-                            sQLiteCommand.Parameters[1].Value = current5.Key;
-                            sQLiteCommand.Parameters[2].Value = current5.Value;
-                            sQLiteCommand.ExecuteNonQuery();
+                            command.Parameters[0].Value = edgeId;
+                            command.Parameters[1].Value = attribute.Key;
+                            command.Parameters[2].Value = attribute.Value;
+                            command.ExecuteNonQuery();
                         }
                         edgeId++;
                     }
                 }
-                sQLiteTransaction.Commit();
+                transaction.Commit();
             }
             this.CreateIndexes();
         }
@@ -810,9 +793,9 @@ namespace CallGraphExport
             {
                 builder.WriteDatabase(args[1]);
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                Console.WriteLine("Could not write output file.\n" + ex2);
+                Console.WriteLine("Could not write output file.\n" + ex);
                 return 2;
             }
             if (builder.ErrorCount != 0)
