@@ -97,7 +97,7 @@ namespace ObnoVel
                 {
                     // Supported marks the command as one this add-in owns. Enabled makes it
                     // clickable.
-                    status = (vsCommandStatus)vsCommandStatus.vsCommandStatusEnabled | vsCommandStatus.vsCommandStatusSupported;
+                    status = vsCommandStatus.vsCommandStatusEnabled | vsCommandStatus.vsCommandStatusSupported;
                     return;
                 }
             }
@@ -283,17 +283,17 @@ namespace ObnoVel
         public void OutlineCode(DTE2 dte) {
             // Shows each top-level code element of the active file in turn. It needs an open
             // document that belongs to a project.
-            FileCodeModel floo = dte.ActiveDocument.ProjectItem.FileCodeModel;
-            CodeElements lopa = null;
-            lopa = floo.CodeElements;
-            CodeElement glop = null;
+            FileCodeModel fileCodeModel = dte.ActiveDocument.ProjectItem.FileCodeModel;
+            CodeElements elements = null;
+            elements = fileCodeModel.CodeElements;
+            CodeElement element = null;
             int ii = 0;
             MessageBox.Show("about to walk top-level code elements ...");
             // EnvDTE collections are 1-based, so the loop runs from 1 to Count inclusive.
-            for (ii = 1; ii <= floo.CodeElements.Count; ii++)
+            for (ii = 1; ii <= fileCodeModel.CodeElements.Count; ii++)
             {
-                glop = lopa.Item(ii);
-                MessageBox.Show(glop.FullName);
+                element = elements.Item(ii);
+                MessageBox.Show(element.FullName);
             }
         }
 
@@ -317,7 +317,7 @@ namespace ObnoVel
     int jj = 0;
     // 1-based, like every EnvDTE collection.
     for (jj = 1; jj <= myCodeType.Members.Count; jj++) {
-      CollapseElt(elts2.Item(jj), elts2, (long)jj);
+      CollapseElt(elts2.Item(jj), elts2, jj);
     }
   } else if (elt.Kind == vsCMElement.vsCMElementNamespace) {
     System.Windows.Forms.MessageBox.Show("got a namespace, named: " + elt.Name);
@@ -329,7 +329,7 @@ namespace ObnoVel
     System.Windows.Forms.MessageBox.Show("got cns.members");
     int jj = 0;
     for (jj = 1; jj <= cns.Members.Count; jj++) {
-      CollapseElt(elts2.Item(jj), elts2, (long)jj);
+      CollapseElt(elts2.Item(jj), elts2, jj);
     }
 
   }
